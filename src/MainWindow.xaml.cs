@@ -1004,7 +1004,7 @@ namespace MapTest
         private void map_MouseRightButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             e.Handled = true;
-            Point p = e.GetPosition(this);
+            Point p = e.GetPosition(map);
             previewRightClickLocation = map.ViewportPointToLocation(p);
         }
         private double GetDistance(Location start, Location end)
