@@ -26,9 +26,10 @@ namespace Ini
             for (int i = 0; i < lines.Count; i++)
             {
                 string line = lines[i].Trim();
-                if (SectionOf(line) != null)
+                string name = SectionOf(line);
+                if (name != null)
                 {
-                    current = SectionOf(line);
+                    current = name;
                     if (SameName(current, section)) insertAt = i + 1;
                 }
                 else if (SameName(current, section))
@@ -60,8 +61,9 @@ namespace Ini
             foreach (string raw in File.ReadAllLines(path))
             {
                 string line = raw.Trim();
-                if (SectionOf(line) != null)
-                    current = SectionOf(line);
+                string name = SectionOf(line);
+                if (name != null)
+                    current = name;
                 else if (SameName(current, section) && SameName(KeyOf(line), key))
                     return line.Substring(line.IndexOf('=') + 1).Trim();
             }

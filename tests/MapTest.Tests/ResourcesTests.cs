@@ -22,17 +22,16 @@ namespace MapTest.Tests
             string[] names = Regex.Matches(designer, @"internal static string (\w+)").Select(m => m.Groups[1].Value).ToArray();
             Assert.NotEmpty(names);
 
+            var texts = new Dictionary<string, Dictionary<string, string>>();
             foreach (string resx in new[] { "Resources.resx", "Resources.tr.resx" })
             {
-                var data = XDocument.Load(Path.Combine(Properties(), resx)).Root.Elements("data")
+                texts[resx] = XDocument.Load(Path.Combine(Properties(), resx)).Root.Elements("data")
                     .ToDictionary(d => (string)d.Attribute("name"), d => (string)d.Element("value"));
                 foreach (string name in names)
-                    Assert.False(string.IsNullOrWhiteSpace(data.GetValueOrDefault(name)), resx + " lacks " + name);
+                    Assert.False(string.IsNullOrWhiteSpace(texts[resx].GetValueOrDefault(name)), resx + " lacks " + name);
             }
 
-            var alert = XDocument.Load(Path.Combine(Properties(), "Resources.resx")).Root.Elements("data")
-                .Single(d => (string)d.Attribute("name") == "alert");
-            string file = ((string)alert.Element("value")).Split(';')[0];
+            string file = texts["Resources.resx"]["alert"].Split(';')[0];
             Assert.True(File.Exists(Path.Combine(Properties(), file)), file);
         }
     }
