@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the program's server (the fleetxml pages, the track files and versionfleetlocator.xml),
+"""Stand-in for the program's server (the fleetxml pages, the track files and the version file),
 and, with its `track` command, for the tracking devices that feed a network.
 
 The program reaches it as its HTTP proxy (src/App.config), so it answers on the path alone, whatever the host.
