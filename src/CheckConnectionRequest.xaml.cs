@@ -98,6 +98,7 @@ namespace MapTest
             }
             catch
             {
+                MessageBox.Show(MapTest.Properties.Resources.connectionProblem);
             }
         }
 
@@ -145,6 +146,7 @@ namespace MapTest
             }
             catch
             {
+                MessageBox.Show(MapTest.Properties.Resources.connectionProblem);
             }
         }
         private void btnPermit_Click(object sender, RoutedEventArgs e)

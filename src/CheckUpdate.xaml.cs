@@ -49,6 +49,8 @@ namespace MapTest
             }
             catch
             {
+                MessageBox.Show(MapTest.Properties.Resources.problemOccured);
+                return;
             }
             this.Close();
         }

@@ -564,11 +564,11 @@ namespace MapTest
 
                 downloadedFileName = RandomNo(1) + RandomString(1) + RandomNo(1) + RandomString(1) + RandomNo(1) + RandomString(1) + RandomNo(1) + RandomString(1);
 
-                connectionString = "data source=data/" +downloadedFileName + ".db";
                 using (WebClient client = new WebClient())
                 {
                     client.DownloadFile("http://www.evvidex.example/fleetxml/data/" + networkKeyGlobal + ".db", "data/" + downloadedFileName + ".db");
                 }
+                connectionString = "data source=data/" +downloadedFileName + ".db";
                 connectionState = true;
             }
             catch
@@ -1254,6 +1254,7 @@ namespace MapTest
 
             if (!dispatcherTimer.IsEnabled)
             {
+                dispatcherTimer.Tick -= DispatcherTimer_Tick;
                 dispatcherTimer.Tick += DispatcherTimer_Tick;
                 dispatcherTimer.Interval = new TimeSpan(0, 0, 1);
                 dispatcherTimer.Start();
