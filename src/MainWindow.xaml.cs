@@ -279,7 +279,7 @@ namespace MapTest
                                         try
                                         {
                                             HttpWebRequest request2;
-                                            request2 = WebRequest.Create("http://evvidex.example/fleetxml/cr.php?auth=YOUR_AUTH_KEY&nk=" + key + "&makey=" + a.ToString()) as HttpWebRequest;
+                                            request2 = WebRequest.Create("http://evvidex.example/fleetxml/cr.php?auth=YOUR_AUTH_KEY&nk=" + key + "&makey=" + a) as HttpWebRequest;
                                             HttpWebResponse response2 = (HttpWebResponse)request2.GetResponse();
 
                                             Encoding enc2 = Encoding.ASCII;
@@ -613,11 +613,7 @@ namespace MapTest
                         //Name
                         string name = dt.Rows[i][2].ToString();
 
-                        string nameUnder = "";
-                        string nameUnder2 = "";
-
-                        nameUnder2 = ini.IniReadValue("Names", dt.Rows[i][1].ToString());
-                        if (nameUnder2 != "") nameUnder = nameUnder2;
+                        string nameUnder = ini.IniReadValue("Names", dt.Rows[i][1].ToString());
 
                         if (radioAssignedName.IsChecked == true) name = nameUnder;
 
@@ -692,11 +688,8 @@ namespace MapTest
                         }
 
                         // Maps
-                        foreach (Canvas canvas in FindVisualChildren<Canvas>(this.map))
+                        foreach (Canvas can in FindVisualChildren<Canvas>(this.map))
                         {
-                            Canvas can = new Canvas();
-                            can = canvas;
-
                             if (can.Tag != null)
                             {
                                 if (can.Tag.ToString() == uniqueid)
@@ -1268,10 +1261,8 @@ namespace MapTest
             ini.IniWriteValue("Network", "Another", txtAnotherNetwork.Text);
             networkKeyGlobal = txtAnotherNetwork.Text;
 
-            foreach (Canvas canvas in FindVisualChildren<Canvas>(this.map))
+            foreach (Canvas can in FindVisualChildren<Canvas>(this.map))
             {
-                Canvas can = new Canvas();
-                can = canvas;
                 if (can.Opacity == 0.8) can.Visibility = Visibility.Hidden;
 
             }
