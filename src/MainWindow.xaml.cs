@@ -246,11 +246,11 @@ namespace MapTest
                 }
                 else
                 {
-                    string a = (from nic in NetworkInterface.GetAllNetworkInterfaces()
+                    string macAddress = (from nic in NetworkInterface.GetAllNetworkInterfaces()
                                 where nic.OperationalStatus == OperationalStatus.Up
                                 select nic.GetPhysicalAddress().ToString()).FirstOrDefault();
 
-                    if (a == null || a.Length < 5)
+                    if (macAddress == null || macAddress.Length < 5)
                     {
                         MessageBox.Show("Code:NA01 " + Properties.Resources.internetConnectionProblem);
                         this.Close();
@@ -279,7 +279,7 @@ namespace MapTest
                                         try
                                         {
                                             HttpWebRequest request2;
-                                            request2 = WebRequest.Create("http://evvidex.example/fleetxml/cr.php?auth=YOUR_AUTH_KEY&nk=" + key + "&makey=" + a) as HttpWebRequest;
+                                            request2 = WebRequest.Create("http://evvidex.example/fleetxml/cr.php?auth=YOUR_AUTH_KEY&nk=" + key + "&makey=" + macAddress) as HttpWebRequest;
                                             HttpWebResponse response2 = (HttpWebResponse)request2.GetResponse();
 
                                             Encoding enc2 = Encoding.ASCII;
@@ -457,9 +457,9 @@ namespace MapTest
         }
         private async void FirstTick()
         {
-            Task step1 = new Task(DownloadDB);
-            step1.Start();
-            await step1;
+            Task downloadTask = new Task(DownloadDB);
+            downloadTask.Start();
+            await downloadTask;
 
             LoadDB();
             CompareZoneChange();
@@ -521,9 +521,9 @@ namespace MapTest
                 timeSpan = 20;
 
 
-                Task step1 = new Task(DownloadDB);
-                step1.Start();
-                await step1;
+                Task downloadTask = new Task(DownloadDB);
+                downloadTask.Start();
+                await downloadTask;
 
                 LoadDB();
                 ConnectionStatus(connectionState);
@@ -639,17 +639,17 @@ namespace MapTest
                         string uniqueid = dt.Rows[i][1].ToString();
 
                         //hide after
-                        bool truck = false;
+                        bool oldTrack = false;
 
                         DateTime now = DateTime.Now;
                         TimeSpan minuteCompare = now - dateTime;
                         double howManyMinutes = minuteCompare.TotalMinutes;
 
-                        if (howManyMinutes > selectedNumber) truck = true; else truck = false;
+                        if (howManyMinutes > selectedNumber) oldTrack = true; else oldTrack = false;
 
 
                         //dgridNetwork
-                        if (chkHideOldTracks.IsChecked == true && truck)
+                        if (chkHideOldTracks.IsChecked == true && oldTrack)
                         {
                         }
                         else
@@ -666,7 +666,7 @@ namespace MapTest
                             });
                         }
 
-                        if (truck == false)
+                        if (oldTrack == false)
                         {
                             if (rightClickLocation != null)
                                 if (GetDistance(rightClickLocation, new Location(lati, longi)) < Convert.ToDouble(cbZoneRadius.SelectedValue.ToString()))
@@ -700,7 +700,7 @@ namespace MapTest
                                     tb.Text = name;
                                     foundAndChanged = true;
 
-                                    if (truck) can.Visibility = Visibility.Hidden; else can.Visibility = Visibility.Visible;
+                                    if (oldTrack) can.Visibility = Visibility.Hidden; else can.Visibility = Visibility.Visible;
                                 }
                             }
                         }
@@ -736,7 +736,7 @@ namespace MapTest
 
                             can.Children.Add(myText);
                             map.Children.Add(can);
-                            if (truck) can.Visibility = Visibility.Hidden; else can.Visibility = Visibility.Visible;
+                            if (oldTrack) can.Visibility = Visibility.Hidden; else can.Visibility = Visibility.Visible;
                         }
                     }
 
@@ -866,8 +866,8 @@ namespace MapTest
 
             if (str.Contains(key))
             {
-                int UniqueIDstart = str.IndexOf(key, 0);
-                str = str.Substring(UniqueIDstart, str.Length - UniqueIDstart);
+                int keyStart = str.IndexOf(key, 0);
+                str = str.Substring(keyStart, str.Length - keyStart);
 
                 int equal = 0;
                 int comma = 0;
@@ -1139,9 +1139,9 @@ namespace MapTest
                             Encoding enc2 = Encoding.ASCII;
                             using (StreamReader responseStream = new StreamReader(response2.GetResponseStream(), enc2))
                             {
-                                string resultt = responseStream.ReadToEnd();
+                                string mappingResult = responseStream.ReadToEnd();
 
-                                if (resultt.Contains("success"))
+                                if (mappingResult.Contains("success"))
                                 {
                                     MessageBox.Show(Properties.Resources.connectionRequested);
                                     btnConnectAnotherText = Properties.Resources.cancelRequest;
@@ -1149,7 +1149,7 @@ namespace MapTest
                                     txtAnotherNetwork.IsReadOnly = true;
                                 }
 
-                                if (resultt.Contains("permitted"))
+                                if (mappingResult.Contains("permitted"))
                                 {
                                     AnotherNetworkConnectionSuccess();
                                 }
@@ -1178,9 +1178,9 @@ namespace MapTest
                         Encoding enc2 = Encoding.ASCII;
                         using (StreamReader responseStream = new StreamReader(response2.GetResponseStream(), enc2))
                         {
-                            string resultt = responseStream.ReadToEnd();
+                            string mappingResult = responseStream.ReadToEnd();
 
-                            if (resultt.Contains("success"))
+                            if (mappingResult.Contains("success"))
                             {
                                 btnConnectAnotherText = Properties.Resources.connect;
                                 txtAnotherNetwork.Text = "";
@@ -1211,9 +1211,9 @@ namespace MapTest
                 Encoding enc2 = Encoding.ASCII;
                 using (StreamReader responseStream = new StreamReader(response2.GetResponseStream(), enc2))
                 {
-                    string resultt = responseStream.ReadToEnd();
+                    string mappingResult = responseStream.ReadToEnd();
 
-                    if (resultt.Contains("permitted"))
+                    if (mappingResult.Contains("permitted"))
                     {
                         AnotherNetworkConnectionSuccess();
                     }
