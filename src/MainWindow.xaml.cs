@@ -196,9 +196,9 @@ namespace MapTest
                 XmlDocument document = new XmlDocument();
                 document.Load("http://www.evvidex.example/versionfleetlocator.xml");
 
-                XmlNodeList xn1 = document.GetElementsByTagName("version");
+                XmlNodeList versionNodes = document.GetElementsByTagName("version");
 
-                if (Assembly.GetExecutingAssembly().GetName().Version.ToString() == xn1[0].InnerText)
+                if (Assembly.GetExecutingAssembly().GetName().Version.ToString() == versionNodes[0].InnerText)
                 {
 
                 }
@@ -1404,9 +1404,9 @@ namespace MapTest
                 XmlDocument document = new XmlDocument();
                 document.Load("http://www.evvidex.example/versionfleetlocator.xml");
 
-                XmlNodeList xn1 = document.GetElementsByTagName("version");
+                XmlNodeList versionNodes = document.GetElementsByTagName("version");
 
-                if (Assembly.GetExecutingAssembly().GetName().Version.ToString() == xn1[0].InnerText)
+                if (Assembly.GetExecutingAssembly().GetName().Version.ToString() == versionNodes[0].InnerText)
                 {
 
                     CheckUpdate check = new CheckUpdate();
